@@ -500,3 +500,7 @@ public sealed class CwAutoTune
 
     private readonly record struct Hop(long At, double Hz, double Snr, double Narrow, bool Mark);
 }
+
+/// <summary>Where the follower stands: nothing keyed, keying seen, moving the dial, locked on the tone, or
+/// confirming a tone it locked.</summary>
+public enum CwAutoState { Idle, Seen, Tuning, Locked, Verifying }

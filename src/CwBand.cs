@@ -60,7 +60,7 @@ internal sealed class CwBand : IIqSink, IDisposable
         _net = net;
         _myCall = myCall;
         _feed = feed;
-        _book = new CwCallers(net, WindowMs, () => 0, myCall, protect: false, scp, MaxShown, KeepMs);
+        _book = new CwCallers(net, WindowMs, () => 0, myCall, thread: false, scp, MaxShown, KeepMs);
         if (!thread) return;
         _thread = new Thread(Loop) { IsBackground = true, Name = "HCC CW BAND", Priority = ThreadPriority.BelowNormal };
         _thread.Start();

@@ -594,3 +594,7 @@ public sealed class CwCopy
 // A TONE ON THE AIR, as the head reports it: its PITCH, to the hertz, and its strength in dB above
 // the noise floor.
 public readonly record struct CwTone(int Hz, int Snr);
+
+// What the head observes of the auto station's tone in one hop: its pitch to a fraction of a hertz (0 when no tone
+// stands out), its SNR as a linear ratio, how much of the energy around it sits right at it, and whether its mark is on.
+public readonly record struct CwToneObs(double FineHz, double Snr, double Narrow, bool Mark);

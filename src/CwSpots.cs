@@ -122,3 +122,7 @@ public static partial class CwSpots
 
     [GeneratedRegex(@"(\d{1,2})\s*WPM", RegexOptions.IgnoreCase)] private static partial Regex WpmRx();
 }
+
+/// <summary>One station's most recent CW spot, as the desk shows it.</summary>
+public sealed record CwSpot(string Call, double Khz, int AgeMin, int Snr, int Wpm, string Source, string Spotter,
+                            string Comment, bool SameBand);

@@ -28,3 +28,6 @@ public sealed record MorseKeying
     public int TailMs { get; init; } = -1;             // <0 = default
     public int SampleRate { get; init; } = 12000;
 }
+
+/// <summary>The shape of each element's rise and fall.</summary>
+public enum MorseEdge { Hann, Blackman }
