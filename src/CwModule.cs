@@ -1139,6 +1139,7 @@ public sealed partial class CwModule : DeskModuleBase, IRxSink
         {
             // The mode is re-armed before refusing, so "send again" works once the radio has
             // switched.
+            if (problem.Code is "needUsb" or "needCw") Interlocked.Exchange(ref _usbArm, 0);
             ArmUsb();
             Refuse(problem);
             return false;

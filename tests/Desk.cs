@@ -58,11 +58,11 @@ internal sealed class Desk : IAsyncDisposable
     }
 
     /// <summary>Morse at 48 kHz with a little noise, followed by a couple of seconds of the same noise.</summary>
-    public static short[] Morse(string text, int wpm = 20, int pitch = 700, int amp = 6000, int noise = 150, int seed = 1)
+    public static short[] Morse(string text, int wpm = 20, int pitch = 700, int amp = 6000, int noise = 150, int seed = 1, double tailS = 2)
     {
         var tone = MorseUsb.Render(text, new MorseKeying { Wpm = wpm, PitchHz = pitch, Amp = amp, SampleRate = 48000, LeadMs = 600 });
         var rnd = new Random(seed);
-        var pcm = new short[tone.Length + 48000 * 2];
+        var pcm = new short[tone.Length + (int)(48000 * tailS)];
         for (int i = 0; i < pcm.Length; i++)
             pcm[i] = (short)Math.Clamp((i < tone.Length ? tone[i] : 0) + noise * (rnd.NextDouble() * 2 - 1), short.MinValue, short.MaxValue);
         return pcm;
