@@ -25,7 +25,8 @@ internal sealed class CwEar
 
     private double _unit = 60, _dashUnits = 3;
     private double _floor = -1, _peak;
-    private long _now, _runStart, _pendingSince = -1;
+    private long _now, _runStart, _spaceStart, _pendingSince = -1;
+    private CwRun _space;                               // the space before the mark now on
     private double _runSnr;
     private int _runN;
     private readonly List<double> _markMs = [];
@@ -120,7 +121,7 @@ internal sealed class CwEar
         PeakSnr = Math.Max(PeakSnr * 0.999, snr);
         _peak = Math.Max(_peak * 0.9995, env);
         double mid = _floor + (_peak - _floor) * (MarkOn ? 0.4 : 0.5);
-        bool want = MarkOn ? env >= mid && snr >= OffSnr : env > mid && snr > OnSnr;
+        bool want = MarkOn ? env >= mid && snr >= OffSnr : env > mid && snr > OnSnr && _now >= 250;
         if (MarkOn)
         {
             // The tone's offset: how far its phase turns in a millisecond.
@@ -157,8 +158,17 @@ internal sealed class CwEar
     {
         double ms = at - _runStart, snr = _runN > 0 ? _runSnr / _runN : Snr;
         var run = new CwRun(MarkOn, ms, snr);
+        if (MarkOn && ms < Math.Max(10, 0.3 * _unit))
+        {
+            // A blip of noise, not an element: the space before it goes on.
+            MarkOn = false;
+            _runStart = _spaceStart;
+            return;
+        }
+        if (!MarkOn) (_spaceStart, _space) = (_runStart, run);
         if (MarkOn)
         {
+            if (_wordRuns.Count > 0) _wordRuns.Add(_space);
             Marks++;
             _pattern.Append(ms < _unit * (1 + _dashUnits) / 2 ? '.' : '-');
             _letterSnr += snr; _letterMarks++;
@@ -166,7 +176,6 @@ internal sealed class CwEar
             // Noise keys short, weak marks: only a clear mark of a real speed (60 WPM or slower) teaches it.
             if (snr >= 4 && ms >= 15) Learn(ms);
         }
-        else if (_wordRuns.Count > 0) _wordRuns.Add(run);
         MarkOn = !MarkOn;
         _runStart = at;
         _runSnr = 0; _runN = 0;
@@ -178,7 +187,9 @@ internal sealed class CwEar
         _markMs.Add(ms);
         if (_markMs.Count > Remember) _markMs.RemoveAt(0);
         if (!Track || _markMs.Count < 4) return;
-        double cut = 2 * _unit, dits = 0, dahs = 0;
+        // Marks of two lengths are split between them from the start; marks all alike are judged against the speed held.
+        double shortest = _markMs.Min(), longest = _markMs.Max();
+        double cut = longest > 2 * shortest ? Math.Sqrt(shortest * longest) : 2 * _unit, dits = 0, dahs = 0;
         int nd = 0, nh = 0;
         for (int pass = 0; pass < 4; pass++)
         {

@@ -13,6 +13,7 @@ public class OperatingTests
     private static string Copy(Desk desk)
     {
         var copy = new CwCopy(12000, 700, 40);
+        copy.Push(new short[6000]);
         copy.Push(desk.St.AudioBench.Tx);
         copy.Push(new short[12000 * 2]);
         return copy.Text;

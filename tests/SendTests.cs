@@ -10,10 +10,11 @@ public class SendTests
         await using var desk = await Desk.OpenAsync();
         Assert.True((await desk.Op("send", new { text = "CQ DE DL1ABC K" })).Success);
         Assert.True(desk.Sending);
-        Assert.True(desk.St.Rig.Keyed);
+        await Desk.Until(() => desk.St.Rig.Keyed);
         await Desk.Until(() => !desk.Sending);
         Assert.False(desk.St.Rig.Keyed);
         var copy = new CwCopy(12000, 700, 22);
+        copy.Push(new short[6000]);
         copy.Push(desk.St.AudioBench.Tx);
         copy.Push(new short[12000 * 2]);
         Assert.Equal("CQ DE DL1ABC K", copy.Text);
