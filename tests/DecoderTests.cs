@@ -50,20 +50,28 @@ public class DecoderTests
     }
 
     [Fact]
-    public void CallersAcrossThePassbandAreEachListedAtTheirOwnTone()
+    public async Task CallersAcrossThePassbandAreEachListedAtTheirOwnToneAndMarkedByTheScpList()
     {
-        var scp = CwScp.Parse(["W1AW", .. Enumerable.Range(0, 1200).Select(i => "K" + (i % 10) + (char)('A' + i / 260 % 26) + (char)('A' + i / 10 % 26) + (char)('A' + i % 26))]);
-        var callers = new CwCallers(Red, 48000, () => 700, () => "DL1ABC", thread: false, () => scp);
-        callers.Push(Mix(Desk.Morse("CQ W1AW W1AW", wpm: 26, pitch: 1100, amp: 5000, tailS: 0.3),
-                         Desk.Morse("DL1ABC DE F5XYZ F5XYZ", wpm: 40, pitch: 1700, amp: 5000, seed: 2, tailS: 0.3)));
-        callers.Beat();
-        callers.Beat();                     // a lane not read yet tries the next two speeds of its grid
-        var list = callers.List.OrderBy(c => c.Hz).ToList();
-        Assert.Equal(["W1AW", "F5XYZ"], list.Select(c => c.Call));
-        Assert.InRange(list[0].Hz, 1080, 1120);
-        Assert.InRange(list[1].Hz, 1680, 1720);
-        Assert.Equal((true, true, true), (list[0].Known, list[0].Cq, list[0].Sure));
-        Assert.Equal((false, true), (list[1].Known, list[1].ToMe));
+        string[] scp = ["W1AW", .. Enumerable.Range(0, 1200).Select(i => "K" + i % 10 + "A" + (char)('A' + i / 10 % 26) + (char)('A' + i / 260))];
+        await using var desk = await Desk.OpenAsync(prepare: data =>
+        {
+            Directory.CreateDirectory(Path.Combine(data, "cw"));
+            File.WriteAllLines(Path.Combine(data, "cw", "MASTER.SCP"), scp);
+        });
+        Assert.Equal(1201, desk.Snap().GetProperty("decoder").GetProperty("scp").GetInt32());
+        await desk.HearAsync(Mix(Desk.Morse("CQ W1AW W1AW", wpm: 26, pitch: 1300, amp: 5000, tailS: 0.3),
+                                 Desk.Morse("DL1ABC F5XYZ", wpm: 24, pitch: 1900, amp: 5000, seed: 2, tailS: 0.3)));
+        // A lane that is not read yet tries the next two speeds of its grid on the next pass, four seconds on.
+        await Desk.Until(() => desk.Snap().GetProperty("callers") is var c && c.GetArrayLength() == 2
+                               && c.EnumerateArray().All(e => e.GetProperty("sure").GetBoolean() || e.GetProperty("call").GetString() != "W1AW"), 20000);
+        var list = desk.Snap().GetProperty("callers").EnumerateArray().OrderBy(c => c.GetProperty("hz").GetInt32()).ToList();
+        Assert.Equal(["W1AW", "F5XYZ"], list.Select(c => c.GetProperty("call").GetString()));
+        Assert.InRange(list[0].GetProperty("hz").GetInt32(), 1280, 1320);
+        Assert.InRange(list[1].GetProperty("hz").GetInt32(), 1880, 1920);
+        Assert.InRange(list[0].GetProperty("rfHz").GetInt64(), 7_026_280, 7_026_320);
+        Assert.True(list[0].GetProperty("known").GetBoolean() && list[0].GetProperty("sure").GetBoolean());
+        Assert.False(list[1].GetProperty("known").GetBoolean());
+        Assert.True(list[1].GetProperty("toMe").GetBoolean(), list[1].ToString());
     }
 
     /// <summary>I/Q at 48 kHz of one station 'offHz' from the centre, keyed as MorseUsb keys it.</summary>

@@ -27,6 +27,7 @@ internal sealed class Desk : IAsyncDisposable
         });
         await d.M.StartAsync(d.St);
         await d.M.ActivateAsync(ActivationReason.User, default);
+        await Until(() => d.Snap().GetProperty("decoder").GetProperty("loaded").GetBoolean());
         return d;
     }
 
