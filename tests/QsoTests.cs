@@ -48,6 +48,25 @@ public class QsoTests
     }
 
     [Fact]
+    public async Task ContestSetsFillTheirOwnExchangeFromTheCopy()
+    {
+        await using (var desk = await Desk.OpenAsync())
+        {
+            await desk.Op("set", new { id = "cwt" });
+            await desk.HearAsync(Desk.Morse("DL1ABC TU BOB 1234"));
+            var dx = desk.Snap().GetProperty("dx");
+            Assert.Equal(("BOB", "1234"), (dx.GetProperty("name").GetString(), dx.GetProperty("qth").GetString()));
+        }
+        await using (var desk = await Desk.OpenAsync())
+        {
+            await desk.Op("set", new { id = "lzdx" });
+            await desk.HearAsync(Desk.Morse("DL1ABC 5NN 28"));
+            var dx = desk.Snap().GetProperty("dx");
+            Assert.Equal(("599", "28", ""), (dx.GetProperty("rcvd").GetString(), dx.GetProperty("qth").GetString(), dx.GetProperty("name").GetString()));
+        }
+    }
+
+    [Fact]
     public async Task SpotGoesToTheStationAtItsSpeed()
     {
         await using var desk = await Desk.OpenAsync(prepare: Prepare);
