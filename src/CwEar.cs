@@ -86,7 +86,7 @@ internal sealed class CwEar
     {
         _pattern.Clear(); _word.Clear(); _wordRuns.Clear(); _soft.Clear();
         SoftPending = ""; LastWord = "";
-        MarkOn = false; _pendingSince = -1; _runStart = _now; _runSnr = 0; _runN = 0;
+        MarkOn = false; _pendingSince = -1; _runStart = _spaceStart = _now; _runSnr = 0; _runN = 0;
         _peak = 0; PeakSnr = 0;
     }
 

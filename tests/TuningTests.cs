@@ -51,7 +51,7 @@ public class TuningTests
         {
             var heard = desk.St.Rig.FreqHz - dial >= 50 ? centred : above;
             desk.M.OnRx(heard.AsSpan(i, Math.Min(960, heard.Length - i)), HamCommandCenter.Modules.RxSource.Radio);
-            if (i % 9600 == 0) await desk.M.DrainCopyAsync();
+            if (i % 4800 == 0) await desk.M.DrainCopyAsync();
         }
         await desk.M.DrainRxAsync();
         Assert.InRange(desk.St.Rig.FreqHz - dial, 90, 110);
