@@ -32,18 +32,22 @@ public class DecoderTests
     [Fact]
     public void TheSecondReadingIsCwBeamsReadingOfTheWordsRuns()
     {
-        var ear = new CwEar(48000) { SecondReading = true };
-        ear.Configure(700, 20);
-        var seconds = new List<string>();
-        var runs = new List<string>();
-        ear.WordEnd += second => { seconds.Add(second); runs.Add(ear.LastWord); };
-        foreach (var s in Desk.Morse("TEST W1AW", noise: 400)) ear.Push(s);
-        Assert.Equal(["TEST", "W1AW"], seconds);
-        Assert.Equal(["TEST", "W1AW"], runs);
+        // Weak enough that the classic reading drops letters; CwBeam, over the same runs, reads the words.
+        var pcm = Desk.Morse("CQ TEST DE W1AW", amp: 800, noise: 3500);
+        var classic = new CwCopy(48000, 700, 20);
+        classic.Push(pcm);
+        var second = new CwCopy(48000, 700, 20) { SecondReading = true };
+        var reread = new List<(string, string)>();
+        second.Reread += (first, again, _) => reread.Add((first, again));
+        second.Push(pcm);
+        Assert.Equal("CQ TEST DE W1AW", second.Text);
+        Assert.NotEqual(second.Text, classic.Text);
+        Assert.Equal([("C", "CQ"), ("AW", "W1AW")], reread);
+        Assert.Equal(2, second.SecondReadingChanges);
 
         var plain = new CwEar(48000);
         string? heard = null;
-        plain.WordEnd += second => heard = second;
+        plain.WordEnd += word => heard = word;
         foreach (var s in Desk.Morse("TEST")) plain.Push(s);
         Assert.Equal("", heard);
         Assert.Equal("TEST", plain.LastWord);
