@@ -14,6 +14,7 @@ public sealed partial class CwPcmCapture
         bw.Write("WAVEfmt "u8); bw.Write(16);
         // Format 1 is integer PCM, and the 1 that follows means a single channel.
         bw.Write((short)1); bw.Write((short)1);
+        // The byte rate is rate × 2 because each mono 16-bit frame is 2 bytes.
         bw.Write(rate); bw.Write(rate * 2);
         bw.Write((short)2); bw.Write((short)16);
         bw.Write("data"u8); bw.Write(dataBytes);
