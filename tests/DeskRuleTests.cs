@@ -50,6 +50,24 @@ public class DeskRuleTests
     }
 
     [Fact]
+    public async Task AQrlAnsweredFromTheFrequencyStopsTheCq()
+    {
+        await using var desk = await Desk.OpenAsync();
+        desk.M.QrlListenMs = 4000;
+        await desk.Op("tx", new { wpm = 40 });
+        await desk.Op("esm", new { on = true, run = true });
+        await desk.Op("enter");
+        await Desk.Until(() => desk.Sending);
+        await Desk.Until(() => !desk.Sending);
+        await Task.Delay(400);                                      // our own tail is not copied
+        await desk.HearAsync(Desk.Morse("QRL", tailS: 1.5));
+        await Desk.Until(() => desk.Note == "qrlBusy", 8000);
+        await Task.Delay(500);
+        Assert.False(desk.Sending);
+        Assert.False(desk.Snap().GetProperty("practice").GetProperty("qrl").GetBoolean());
+    }
+
+    [Fact]
     public async Task TheBoardStartsANewQsoOnAnotherFrequencyOrStation()
     {
         await using var desk = await Desk.OpenAsync();
