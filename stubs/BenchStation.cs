@@ -40,11 +40,11 @@ public sealed class BenchStation : IStation, IStationInfo, IStore, ILog, IMap, I
             : new();
         Bands = new BenchBands();
         Rig = new BenchRig(this, options);
-        AudioBench = new BenchAudio(options);
+        AudioBench = new BenchAudio(options, Rig);
         Spots = new BenchSpots(options);
         Book = new BenchBook(options.DataRoot, Bands);
         Drive = new BenchDrive();
-        IqBench = new BenchIq(options, Rig);
+        IqBench = new BenchIq(options);
     }
 
     public BenchRig Rig { get; }
@@ -221,9 +221,20 @@ public sealed class BenchRig(BenchStation st, BenchOptions o) : IRig, IPtt
 }
 
 /// <summary>Receive audio played in real time into the attached sink in 20 ms blocks, transmit audio kept, and
-/// spectrum lines of what is played.</summary>
-public sealed class BenchAudio(BenchOptions o) : IAudio, IAfFeed, IDisposable
+/// spectrum lines of what is played. The recording was made at the dial the bench started on: as the dial and RIT
+/// move, its tones move the other way, as a radio's would.</summary>
+public sealed class BenchAudio(BenchOptions o, BenchRig rig) : IAudio, IAfFeed, IDisposable
 {
+    private const int Taps = 255;                       // the Hilbert transformer that gives the shift its quadrature
+    private static readonly double[] Hilbert = [.. Enumerable.Range(0, Taps).Select(i =>
+    {
+        int n = i - Taps / 2;
+        return n % 2 == 0 ? 0 : 2 / (Math.PI * n) * (0.54 + 0.46 * Math.Cos(2 * Math.PI * n / Taps));
+    })];
+    private readonly double[] _hist = new double[Taps];
+    private int _at;
+    private double _phase;
+
     public const int Rate = 48000, Block = 960, TxRate = 12000;
     private readonly List<short> _tx = [];
     private readonly short[] _recent = new short[2048];
@@ -270,6 +281,7 @@ public sealed class BenchAudio(BenchOptions o) : IAudio, IAfFeed, IDisposable
                 long at = Interlocked.Read(ref Played);
                 Array.Clear(block);
                 if (at < rx.Length) Array.Copy(rx, at, block, 0, (int)Math.Min(Block, rx.Length - at));
+                Shift(block, o.DialHz - rig.FreqHz - rig.RitHz);
                 _sink?.OnRx(block, RxSource.Radio);
                 Array.Copy(_recent, Block, _recent, 0, _recent.Length - Block);
                 Array.Copy(block, 0, _recent, _recent.Length - Block, Block);
@@ -277,6 +289,23 @@ public sealed class BenchAudio(BenchOptions o) : IAudio, IAfFeed, IDisposable
                 if (Volatile.Read(ref _afHolders) > 0 && n % (Block * 5) == 0) Latest = Spectrum();
             }
             Thread.Sleep(5);
+        }
+    }
+
+    /// <summary>Moves every tone of the block by 'hz': the real part of the analytic signal turned at that rate.</summary>
+    private void Shift(short[] block, long hz)
+    {
+        double step = 2 * Math.PI * hz / Rate;
+        for (int k = 0; k < block.Length; k++)
+        {
+            _hist[_at] = block[k];
+            _at = (_at + 1) % Taps;
+            if (hz == 0) continue;
+            double q = 0;
+            for (int i = 0; i < Taps; i++) q += Hilbert[Taps - 1 - i] * _hist[(_at + i) % Taps];
+            double x = _hist[(_at + Taps / 2) % Taps];
+            _phase = (_phase + step) % (2 * Math.PI);
+            block[k] = (short)Math.Clamp(x * Math.Cos(_phase) - q * Math.Sin(_phase), short.MinValue, short.MaxValue);
         }
     }
 
@@ -322,8 +351,8 @@ internal sealed class Release(Action release) : IDisposable
     public void Dispose() { if (Interlocked.Exchange(ref _done, 1) == 0) release(); }
 }
 
-/// <summary>I/Q played in real time, 20 ms a block, centred on the rig's dial; silence after it ends.</summary>
-public sealed class BenchIq(BenchOptions o, BenchRig rig) : IIqFeed, IDisposable
+/// <summary>I/Q played in real time, 20 ms a block, centred on the dial the bench started on; silence after it ends.</summary>
+public sealed class BenchIq(BenchOptions o) : IIqFeed, IDisposable
 {
     private volatile bool _stop;
     private Thread? _player;
@@ -333,6 +362,7 @@ public sealed class BenchIq(BenchOptions o, BenchRig rig) : IIqFeed, IDisposable
     public IDisposable Request(string owner, IIqSink sink)
     {
         var iq = o.Iq ?? throw new InvalidOperationException("no I/Q on this bench");
+        long centre = o.DialHz;                         // where the recording was made
         bool held = true;
         _player = new Thread(() =>
         {
@@ -347,7 +377,7 @@ public sealed class BenchIq(BenchOptions o, BenchRig rig) : IIqFeed, IDisposable
                 {
                     Array.Clear(buf);
                     if (sent < iq.Length) Array.Copy(iq, sent, buf, 0, (int)Math.Min(block, iq.Length - sent));
-                    sink.OnIq(new IqHeader(o.IqRate, rig.FreqHz, o.IqRate * 2 / 5, first, Source), buf);
+                    sink.OnIq(new IqHeader(o.IqRate, centre, o.IqRate * 2 / 5, first, Source), buf);
                     first = false;
                     sent += block;
                 }
