@@ -51,9 +51,6 @@ public sealed class BenchStation : IStation, IStationInfo, IStore, ILog, IMap, I
     public BenchAudio AudioBench { get; }
     public BenchDrive Drive { get; }
     public BenchIq IqBench { get; }
-    public int ChangedCount;
-    public string LastStatus { get; private set; } = "";
-    public string Focused { get; private set; } = "";
 
     public IStationInfo Info => this;
     public string MyCall => _o.MyCall;
@@ -66,8 +63,8 @@ public sealed class BenchStation : IStation, IStationInfo, IStore, ILog, IMap, I
     public ILogBook Book { get; }
     public IRadio Radio => this;
 
-    public void Changed() => Interlocked.Increment(ref ChangedCount);
-    public void Status(string text) { LastStatus = text; Print("status: " + text); }
+    public void Changed() { }                       // a page would repaint from Snapshot() and Live()
+    public void Status(string text) => Print("status: " + text);
     public void Flash(string text) => Print("flash: " + text);
     public string T(string key, string fallback) => fallback;
     internal void Print(string line) { lock (_o.Out) _o.Out.WriteLine(line); }
@@ -84,8 +81,8 @@ public sealed class BenchStation : IStation, IStationInfo, IStore, ILog, IMap, I
 
     void ILog.Info(string text) => Print("info: " + text);
     void ILog.Warn(string text) => Print("warn: " + text);
-    void IMap.Focus(string call, string? label) => Focused = call;
-    void IMap.Clear() => Focused = "";
+    void IMap.Focus(string call, string? label) => Print("map: " + call);
+    void IMap.Clear() { }
     public DxccInfo Dxcc(string call) => new(false, "");
 
     public IClock Clock => this;
