@@ -327,18 +327,6 @@ public sealed class BenchAudio(BenchOptions o, BenchRig rig) : IAudio, IAfFeed, 
         return new Release(() => Interlocked.Decrement(ref _afHolders));
     }
 
-    /// <summary>What was written to TX, as a 16-bit mono WAV at 12 kHz.</summary>
-    public string SaveTx(string path)
-    {
-        var pcm = Tx;
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + pcm.Length * 2); w.Write("WAVEfmt "u8); w.Write(16);
-        w.Write((short)1); w.Write((short)1); w.Write(TxRate); w.Write(TxRate * 2); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(pcm.Length * 2);
-        foreach (var s in pcm) w.Write(s);
-        return path;
-    }
-
     public void Dispose() { _stop = true; _player?.Join(1000); }
 }
 
