@@ -82,7 +82,21 @@ internal sealed class CwRecorder
         // example, 7030500 Hz gives "…-7030_50".
         var stem = StartedUtc.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + (DialHz / 1000.0).ToString("0.00", CultureInfo.InvariantCulture).Replace('.', '_');
         var path = Path.Combine(folder, stem + ".wav");
-        CwPcmCapture.WriteWav(path, pcm, Rate);
+        using (var fs = File.Create(path))
+        using (var bw = new BinaryWriter(fs, Encoding.ASCII))
+        {
+            int dataBytes = pcm.Length * 2;
+            // The RIFF size excludes the first 8 bytes: 44-byte header − 8 = 36, plus the data.
+            bw.Write("RIFF"u8); bw.Write(36 + dataBytes);
+            bw.Write("WAVEfmt "u8); bw.Write(16);
+            // Format 1 is integer PCM, and the 1 that follows means a single channel.
+            bw.Write((short)1); bw.Write((short)1);
+            // The byte rate is Rate × 2 because each mono 16-bit frame is 2 bytes.
+            bw.Write(Rate); bw.Write(Rate * 2);
+            bw.Write((short)2); bw.Write((short)16);
+            bw.Write("data"u8); bw.Write(dataBytes);
+            foreach (var s in pcm) bw.Write(s);
+        }
 
         pending = (pending ?? "").Trim();
         var joined = string.Join(" ", words.Select(w => w.Text));
