@@ -889,8 +889,8 @@ public sealed partial class CwModule : DeskModuleBase, IRxSink
     {
         if (!_active) return;
         // _usbArm stays 1 once the radio is set. Snapshot calls this often, and it only runs again
-        // after the flag is reset by the op's "usb" or a CW mode request, by a failure, or by
-        // StopCopy.
+        // after the flag is reset by the op's "usb" or a CW mode request, by a send refused with
+        // needUsb or needCw, by a failure, or by StopCopy.
         if (Volatile.Read(ref _usbArm) != 0) return;
         if (OnAir) return;                                // never switch a radio that is on the air
         string now = (Rig.Mode ?? "").Trim().ToUpperInvariant();
