@@ -229,9 +229,9 @@ internal sealed class CwEar
         _wordRuns.Clear();
         LastWord = _word.ToString();
         _word.Clear();
+        string read = Soft || SecondReading ? CwBeam.Decode(runs, Timing, CwLanguage.Shared, out _) : "";
         if (Soft)
         {
-            string read = CwBeam.Decode(runs, Timing, CwLanguage.Shared, out _);
             SoftPending = "";
             if (read.Length > 0)
             {
@@ -240,7 +240,7 @@ internal sealed class CwEar
                 SoftWord?.Invoke(read);
             }
         }
-        WordEnd?.Invoke(SecondReading ? CwBeam.Decode(runs, Timing, CwLanguage.Shared, out _) : "");
+        WordEnd?.Invoke(SecondReading ? read : "");
     }
 
     private static Dictionary<string, string> BuildCode()
