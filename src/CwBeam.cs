@@ -94,9 +94,9 @@ internal static class CwBeam
     {
         if (p.Mark < 0)                         // between letters — this is where a WORD gap grows
         {
-            // With no mark yet, a leading gap drops the path, so silence before the first mark is
-            // never scored.
-            if (p.Gap < 0) return;              // nothing keyed yet; don't bank air
+            // With no mark yet, a leading gap leaves the path as it is, so silence before the first
+            // mark is skipped and never scored.
+            if (p.Gap < 0) { next.Add(p.Copy()); return; }   // nothing keyed yet; don't bank air
             var g = p.Copy(); g.Gap += u; next.Add(g);
             return;
         }

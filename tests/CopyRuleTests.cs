@@ -76,6 +76,7 @@ public class CopyRuleTests
         CwRun[] runs = [M(3), G(1), M(1), G(0.4), new(true, 10, 3), G(0.5), M(3), G(1), M(1), G(3), M(3), G(1), M(3), G(1), M(1), G(1), M(3)];
         Assert.Equal("CQ", CwBeam.Decode(runs, t, CwLanguage.From("CQ DE TEST"), out double margin));
         Assert.True(margin > 0);
+        Assert.Equal("CQ", CwBeam.Decode([G(9), .. runs], t, CwLanguage.From("CQ DE TEST"), out _));   // silence first is skipped
         var lm = CwLanguage.From("@ 2\nCQ TEST");
         Assert.True(lm.Known("CQ"));
         Assert.True(lm.LogP("C", "Q") > lm.LogP("C", "X"));
