@@ -65,7 +65,7 @@ internal sealed class CwRed : IDisposable
         Source = d.TryGetProperty("source", out var s) ? s.GetString() ?? "" : "";
         _ham = ReadList(Path.Combine(folder, "ham.txt"));
         _words = ReadList(Path.Combine(folder, "words.txt"));
-        var so = new SessionOptions { GraphOptimizationLevel =
+        using var so = new SessionOptions { GraphOptimizationLevel =
             GraphOptimizationLevel.ORT_ENABLE_ALL };
         // Half the cores, kept between 1 and 4. For example, 16 cores give 4 threads and 1 core
         // gives 1.
@@ -267,7 +267,7 @@ internal sealed class CwRed : IDisposable
         double symMs = 1200.0 / wpm / 4.0;
         // Resamples to fpu frames per symbol unit and never goes below 8 frames, so the model
         // always gets some input.
-        var T = Math.Max(8, (int)Math.Round(f.Length * _fpu / symMs, MidpointRounding.ToEven));
+        var T = Math.Max(8, (int)Math.Round(f.Length * Math.Round(_hopMs) * _fpu / symMs, MidpointRounding.ToEven));
         // With no frames the row width falls back to 26.
         int d = f.Length == 0 ? 26 : f[0].Length;
         var o = new float[T][];
@@ -414,7 +414,7 @@ internal sealed class CwRed : IDisposable
                     char v = _tokens[i][0];
                     // A repeated letter extends only from a blank ending. Without one it merges
                     // into the same letter, as CTC requires.
-                    if (p.Length > 0 && v == r)
+                    if (p.Length > 0 && v == r && i != 1)
                     {
                         next.Add(p, Neg, s.Pnb + a, s.Lm);
                         next.Add(p + v, Neg, s.Pb + a, s.Lm);

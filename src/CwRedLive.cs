@@ -425,7 +425,7 @@ internal sealed class CwRedLive : IDisposable
     public void Dispose()
     {
         // The pulse wakes the thread at once; the join waits three seconds at most.
-        _run = false; _pulse.Set(); _thread.Join(3000);
+        _run = false; _pulse.Set(); if (_thread.IsAlive) _thread.Join(3000);
     }
     // The speed grid the probes step through, in WPM.
     static readonly double[] Speeds = { 12, 18, 25, 33, 42 };

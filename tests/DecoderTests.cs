@@ -112,4 +112,30 @@ public class DecoderTests
         Assert.InRange(list[1].Hz, 7_022_950, 7_023_050);
         Assert.True(list[1].Cq);
     }
+
+    [Fact]
+    public void TheModelsReadingFoldsWordSpacesAndKeepsItsClock()
+    {
+        // Rows over blank, space and 45 letters: A, then space or blank twice around a sure blank, then B.
+        float[] Row(params (int token, double p)[] tokens)
+        {
+            var row = Enumerable.Repeat(-30f, 47).ToArray();
+            foreach (var (token, p) in tokens) row[token] = (float)Math.Log(p);
+            return row;
+        }
+        var maybe = Row((1, 0.32), (0, 0.68));
+        // "A B" holds 0.54 of the mass over every space-blank-space reading, "AB" 0.46.
+        Assert.Equal("A B", Red.Copy([Row((2, 1)), maybe, Row((0, 1)), maybe, Row((3, 1))]));
+
+        // A frame lasts hop_ms: 100 frames of 2 ms at 20 WPM (a symbol unit of 15 ms, fpu 2) give 27 frames.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        foreach (var f in Directory.GetFiles(CwModule.RedFolder())) File.Copy(f, Path.Combine(folder, Path.GetFileName(f)));
+        var json = Path.Combine(folder, "red.json");
+        File.WriteAllText(json, File.ReadAllText(json).Replace("\"hop_ms\": 1,", "\"hop_ms\": 2,"));
+        using (var slow = CwRed.TryLoad(folder, out _)!)
+            Assert.Equal(27, slow.NormalizeSpeed(Enumerable.Range(0, 100).Select(_ => new float[2]).ToArray(), 20).Length);
+        Directory.Delete(folder, true);
+
+        new CwRedLive(Red, 8000, () => (700, 20), thread: false).Dispose();
+    }
 }
