@@ -132,6 +132,7 @@ public sealed class CwAutoTune
             {
                 _pitch = pitch;
                 DropAcquisition();
+                _state = CwAutoState.Idle;
             }
             _capture = capture;
         }
