@@ -300,7 +300,7 @@ public sealed class DeepCw : IDisposable
         if (k > 0)
         {
             var head = spans.GetRange(0, k);
-            var prependSpace = _hasText && _prevSym == "space";
+            var prependSpace = _hasText && (_prevSym == "space" || char.IsWhiteSpace(head[0].Ch));
             var decoded = ToText(head, prependSpace);
             if (decoded.Length > 0)
             {
